@@ -537,12 +537,12 @@ public sealed class ServerConnection
 		int msgcount = 120;
 		int msgpos;
 		if (message.Length < 125)
-			return this.receiveBool(this.sendNoWait(new string[] { StringLookup.gl(-294990925), message, value.ToString(), "all" }));
+			return this.receiveBool(this.sendNoWait(new string[] { StringLookup.Get(-294990925), message, value.ToString(), "all" }));
 		else
 		{
 			bool chatsuccess = true;
 			for (msgpos = 0; msgpos < message.Length; msgpos += msgcount)
-				chatsuccess &= this.receiveBool(this.sendNoWait(new string[] { StringLookup.gl(-294990925), message.Substring(msgpos, Math.Min(message.Length - msgpos, msgcount)), value.ToString(), "all" }));
+				chatsuccess &= this.receiveBool(this.sendNoWait(new string[] { StringLookup.Get(-294990925), message.Substring(msgpos, Math.Min(message.Length - msgpos, msgcount)), value.ToString(), "all" }));
 			return chatsuccess;
 		}
 	}
@@ -552,12 +552,12 @@ public sealed class ServerConnection
 		int msgcount = 120;
 		int msgpos;
 		if (message.Length < 125)
-			return this.receiveBool(this.sendNoWait(new string[] { StringLookup.gl(-294990925), message, value.ToString(), "team", teamid }));
+			return this.receiveBool(this.sendNoWait(new string[] { StringLookup.Get(-294990925), message, value.ToString(), "team", teamid }));
 		else
 		{
 			bool chatsuccess = true;
 			for (msgpos = 0; msgpos < message.Length; msgpos += msgcount)
-				chatsuccess &= this.receiveBool(this.sendNoWait(new string[] { StringLookup.gl(-294990925), message.Substring(msgpos, Math.Min(message.Length - msgpos, msgcount)), value.ToString(), "team", teamid }));
+				chatsuccess &= this.receiveBool(this.sendNoWait(new string[] { StringLookup.Get(-294990925), message.Substring(msgpos, Math.Min(message.Length - msgpos, msgcount)), value.ToString(), "team", teamid }));
 			return chatsuccess;
 		}
 	}
@@ -565,34 +565,34 @@ public sealed class ServerConnection
 	public bool Refresh()
 	{
 		if (!this.IsConnected()) return false;		
-		uint id = sendNoWait(new string[] { StringLookup.gl(-294990944) });
+		uint id = sendNoWait(new string[] { StringLookup.Get(-294990944) });
 		return this.receiveBool(id);
 	}
 	
 	public bool Reset()
 	{
 		if (!this.IsConnected()) return false;		
-		uint id = sendNoWait(new string[] { StringLookup.gl(-294990881) });
+		uint id = sendNoWait(new string[] { StringLookup.Get(-294990881) });
 		return this.receiveBool(id);
 	}
 	
 	public bool SelectSlot(int index)
 	{
 		if (!this.IsConnected()) return false;		
-		uint id = sendNoWait(new string[] { StringLookup.gl(-294990854), index.ToString() });
+		uint id = sendNoWait(new string[] { StringLookup.Get(-294990854), index.ToString() });
 		return this.receiveBool(id);
 	}
 	
 	public bool SetMode(int mode)
 	{
 		if (!this.IsConnected()) return false;
-		uint id = sendNoWait(new string[] { StringLookup.gl(-294988912), mode.ToString() });
+		uint id = sendNoWait(new string[] { StringLookup.Get(-294988912), mode.ToString() });
 		return this.receiveBool(id);
 	}
 	public FileEntry[] GetItems()
 	{
 		if (!this.IsConnected()) return null;
-		uint id = sendNoWait(new string[] { "mapList.getMapIndices" });
+		uint id = sendNoWait(new string[] { "mapList.list" });
 		Packet r = receive(id);
 		if (r != null && r.ok())
 			return ParseItems(r.words);
@@ -617,20 +617,20 @@ public sealed class ServerConnection
     public bool SetOptions(string MapName, int Mode, int Rounds, bool isgamemode)
     {
         if (!this.IsConnected()) return false;
-        uint id = sendNoWait(new string[] { "admin.changeLevel", MapName, Mode.ToString(), Rounds.ToString(), isgamemode.ToString().ToLower() });
+        uint id = sendNoWait(new string[] { "admin.movePlayer", MapName, Mode.ToString(), Rounds.ToString(), isgamemode.ToString().ToLower() });
         return this.receiveBool(id);
     }
 
     public bool SetName(string name)
     {
         if (!this.IsConnected()) return false;
-        uint id = sendNoWait(new string[] { StringLookup.gl(-294991065), name });
+        uint id = sendNoWait(new string[] { StringLookup.Get(-294991065), name });
         return this.receiveBool(id);
     }
     public bool SetTag(string source, string target)
     {
         if (!this.IsConnected()) return false;
-        uint id = sendNoWait(new string[] { StringLookup.gl(-294991010), source, target });
+        uint id = sendNoWait(new string[] { StringLookup.Get(-294991010), source, target });
         return this.receiveBool(id);
     }
 
@@ -716,9 +716,9 @@ public sealed class ServerConnection
 		for (int i = 0 ; i < md.Length ; i++)
 		{
 			md[i] = new FileEntry();
-			md[i].MapName = words[i * seps + 2];
-			md[i].GameMode = words[i * seps + 3];
-			md[i].Index = int.Parse(words[i * seps + 4]);
+			md[i].MapName = words[i * seps + 3];
+			md[i].GameMode = words[i * seps + 4];
+			md[i].Index = int.Parse(words[i * seps + 5]);
 		}
 		return md;
 	}
@@ -798,55 +798,55 @@ public sealed class ServerConnection
 			try
 			{
 				string name = r.words[0];
-				if (name == StringLookup.gl(-294992845))
+				if (name == StringLookup.Get(-294992845))
 				{
 					if (noticeReceived != null) noticeReceived(r.words[1]);
 				}
-				else if (name == StringLookup.gl(-294992852))
+				else if (name == StringLookup.Get(-294992852))
 				{
 					if (dataReceived != null) dataReceived(r.words[1], r.words[2]);
 				}
-				else if (name == StringLookup.gl(-294992832))
+				else if (name == StringLookup.Get(-294992832))
 				{
 					if (rowReceived != null) rowReceived(ParseRecords(r.words, 1)[0]);
 				}
-				else if (name == StringLookup.gl(-294992779))
+				else if (name == StringLookup.Get(-294992779))
 				{
 					if (countChanged != null) countChanged(r.words[1], int.Parse(r.words[2]));
 				}
-				else if (name == StringLookup.gl(-294992786))
+				else if (name == StringLookup.Get(-294992786))
 				{
 					if (profileUpdated != null) profileUpdated(r.words[1], r.words[2], r.words[3], bool.Parse(r.words[4]));
 				}
-				else if (name == StringLookup.gl(-294992510))
+				else if (name == StringLookup.Get(-294992510))
 				{
 					if (channelMessage != null) channelMessage(r.words[1], r.words[2]);
 				}
-				else if (name == StringLookup.gl(-294992458))
+				else if (name == StringLookup.Get(-294992458))
 				{
 					if (rankChanged != null) rankChanged(r.words[1], int.Parse(r.words[2]), int.Parse(r.words[3]));
 				}
-				else if (name == StringLookup.gl(-294992467))
+				else if (name == StringLookup.Get(-294992467))
 				{
 					if (scoreChanged != null) scoreChanged(r.words[1], int.Parse(r.words[2]), int.Parse(r.words[3]));
 				}
-				else if (name == StringLookup.gl(-294992437))
+				else if (name == StringLookup.Get(-294992437))
 				{
 					if (nameReceived != null) nameReceived(r.words[1]);
 				}
-				else if (name == StringLookup.gl(-294992410))
+				else if (name == StringLookup.Get(-294992410))
 				{
 					if (positionChanged != null) positionChanged(r.words[1], r.words[2], int.Parse(r.words[3]), int.Parse(r.words[4]));
 				}
-				else if (name == StringLookup.gl(-294992611))
+				else if (name == StringLookup.Get(-294992611))
 				{
 					if (codeReceived != null) codeReceived(int.Parse(r.words[1]));
 				}
-				else if (name == StringLookup.gl(-294992582))
+				else if (name == StringLookup.Get(-294992582))
 				{
 					if (listReceived != null) listReceived(ParseRecords(r.words, 0));
 				}
-				else if (name == StringLookup.gl(-294992550))
+				else if (name == StringLookup.Get(-294992550))
 				{
 					if (valuesReceived != null)
 					{
@@ -889,7 +889,7 @@ public sealed class ServerConnection
 			}
 			Thread.Sleep(20);
 		}
-		printdlog("[WaRCon]  Timeout receiving response packet: " + (id & 0x3FFFFFFF) + StringLookup.gl(-294986474));
+		printdlog("[WaRCon]  Timeout receiving response packet: " + (id & 0x3FFFFFFF) + StringLookup.Get(-294986474));
 		Disconnect();
 		return null;
 	}
@@ -1078,7 +1078,7 @@ public sealed class ServerConnection
 			rconPassword = string.Empty;
 			thread = new Thread(commandReceiver);
 			thread.Start();
-			Packet r = receive(sendNoWait(new string[] { StringLookup.gl(-294991977), "all" }));
+			Packet r = receive(sendNoWait(new string[] { StringLookup.Get(-294991977), "all" }));
 			if (r != null && r.ok())
 				players = ParseRecords(r.words, 0);
 			info = ReadServerInfo();
@@ -1086,7 +1086,7 @@ public sealed class ServerConnection
 		}
 		catch (Exception)
 		{
-			printdlog(StringLookup.gl(-294991995));
+			printdlog(StringLookup.Get(-294991995));
 			return false;
 		}
 		return true;
@@ -1134,9 +1134,9 @@ public sealed class ServerConnection
 
         public override string ToString()
         {
-            string output = this.serverName + StringLookup.gl(-294991121) +
-                currentPlayers + StringLookup.gl(-294987623) + maxPlayers + StringLookup.gl(-294991121) +
-                currentRound + ";" + gameMode + ";" + roundsPlayed + StringLookup.gl(-294987623) + TotalRounds;
+            string output = this.serverName + StringLookup.Get(-294991121) +
+                currentPlayers + StringLookup.Get(-294987623) + maxPlayers + StringLookup.Get(-294991121) +
+                currentRound + ";" + gameMode + ";" + roundsPlayed + StringLookup.Get(-294987623) + TotalRounds;
             if (this.mapRotation != null && this.mapRotation.Length > 1)
             {
                 output += ";" + this.mapRotation[0] + ":" + this.mapRotation[1];
