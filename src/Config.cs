@@ -2,9 +2,9 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System;
 
-public sealed class ServerOptions
+public sealed class ProgramSettings
 {
-    public ServerOptions()
+    public ProgramSettings()
     {
         // AutoRefresh below goes through its setter, which keeps it at 5 or more.
         ServerAddress = string.Empty;
@@ -74,6 +74,15 @@ public sealed class ServerOptions
 
     [Category("Match"), Description("Seconds between time-left messages - 0 do disable messages"), Browsable(true)]
     public int TimeMessageTime { get; set; }
+
+    [Category("Match"), Description("Tracks when a match goes live")]
+    public bool TrackGoLive { get; set; }
+
+    [Description("Index of the server tab selected at start"), Browsable(false)]
+    public int SelectedController { get; set; }
+
+    [Category("Logging"), Description("Minutes between saving the options - 0 to disable")]
+    public int AutoSaveTime { get; set; }
 }
 
 public sealed partial class ServerController

@@ -63,7 +63,7 @@ public sealed class ConfigStore
                 xml.WriteAttributeString("spectators", ai.Spectators);
 
                 xml.WriteStartElement("settingsdialog");
-                ai.SettingsData.Save(xml);
+                ai.ServerSettings.Save(xml);
                 xml.WriteEndElement();
 
                 xml.WriteEndElement();
@@ -278,7 +278,7 @@ public sealed class ConfigStore
                     ai.SuperAdmins = Normalize(ai.SuperAdmins);
                     ai.Spectators = Normalize(ai.Spectators);
                     // Every connection loads the same shared settingsdialog node in this layout.
-                    ai.SettingsData.Load(xSettings);
+                    ai.ServerSettings.Load(xSettings);
                 }
 
                 ProgramSettings ws = Settings;
@@ -393,7 +393,7 @@ public sealed class ConfigStore
                     XmlNode xNodeConfigBox = xConnection.SelectSingleNode("settingsdialog");
                     if (xNodeConfigBox != null)
                     {
-                        ai.SettingsData.Load(xNodeConfigBox);
+                        ai.ServerSettings.Load(xNodeConfigBox);
                     }
                 }
                 catch
