@@ -7,6 +7,11 @@ using System.IO;
 public sealed partial class ServerController
 {
     /// <summary>
+    /// The command words that start a match mode, and the one that stops it.
+    /// </summary>
+    public static readonly string[] ModeWords = { "quicklive", "scoremode", "ticketmode", "conquestmode", "roundlimitmode", "stopmode" };
+
+    /// <summary>
     /// The view's two logs: the main one and the raw packets.
     /// </summary>
     public void SetLogHandlers(LogHandler log, LogHandler rawLog)
@@ -146,7 +151,7 @@ public sealed partial class ServerController
     private void RunCommand(string line)
     {
         string[] words = line.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-        if (words.Length == 0) return;
+        if (words.Length == 0 || ModeCommand(words[0].ToLower())) return;
         List<string> keys = new List<string>();
         foreach (ResourceLoader.MessageTemplate t in Templates)
             keys.Add(t.Key);
@@ -296,6 +301,49 @@ public sealed partial class ServerController
         if (rawLogHandler != null) rawLogHandler(s, Color.Gray);
         if (ConfigStore.Settings.WriteRawLog)
             File.AppendAllText(ConfigStore.GetBasePath() + "-" + SessionId + "-raw.log", t + " " + s + Environment.NewLine);
+    }
+
+    /// <summary>
+    /// "quicklive" locks the teams as they stand and starts the timed round after the start
+    /// delay; the other words start or stop their mode at once.
+    /// </summary>
+    private bool ModeCommand(string word)
+    {
+        if (Array.IndexOf(ModeWords, word) < 0) return false;
+        if (word != "quicklive")
+        {
+            StartMode(new string[] { word });
+            return true;
+        }
+        foreach (PlayerSource p in Router.Players.Values)
+        {
+            p.TargetTeam = p.Team;
+            p.TargetSquad = p.Squad;
+        }
+        PendingMessage m = new PendingMessage();
+        m.Timestamp = DateTime.Now.AddSeconds(ConfigStore.Settings.MatchStartDelayTime);
+        m.Lines = new string[] { word };
+        m.Handler = new CommandHandler(StartMode);
+        events.Add(m);
+        Log("[WaRCon] Teams locked, live in " + ConfigStore.Settings.MatchStartDelayTime + " seconds", Color.Blue);
+        return true;
+    }
+
+    private void StartMode(string[] cmd)
+    {
+        StopMode();
+        if (cmd[0] == "quicklive") currentMode = new TimedRoundMode(Hub, Router, ServerInfo, Settings);
+        else if (cmd[0] == "scoremode") currentMode = new ScoreMode(Hub, Router, ServerInfo, Settings);
+        else if (cmd[0] == "ticketmode") currentMode = new TicketMode(Hub, Router, ServerInfo, Settings);
+        else if (cmd[0] == "conquestmode") currentMode = new ConquestMode(Hub, Router, ServerInfo, Settings);
+        else if (cmd[0] == "roundlimitmode") currentMode = new RoundLimitMode(Hub, Router, ServerInfo, Settings);
+        if (currentMode == null)
+        {
+            Log("[WaRCon] Mode stopped", Color.Blue);
+            return;
+        }
+        Log("[WaRCon] " + cmd[0] + " started", Color.Blue);
+        currentMode.Start(new ColorCallback(Log));
     }
 
     private void StopMode()

@@ -3,41 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using Xunit;
 
-public sealed class ControllerTests : IDisposable
+public sealed class ControllerTests : Session
 {
-    private readonly GameServer server;
-    private readonly ServerController controller = new ServerController();
-    private readonly List<string> log = new List<string>();
-
-    public ControllerTests()
-    {
-        string address;
-        server = Stand.Start(out address);
-        controller.ServerInfo.Address = "127.0.0.1";
-        controller.ServerInfo.Port = int.Parse(address.Substring(address.IndexOf(':') + 1));
-        controller.ServerInfo.Password = "secret";
-        controller.Settings = controller.ServerInfo.ServerSettings;
-        controller.SetLogHandlers(delegate(string msg, System.Drawing.Color c) { log.Add(msg); }, null);
-    }
-
-    public void Dispose()
-    {
-        controller.Disconnect();
-        server.Stop();
-    }
-
-    private string[] Last()
-    {
-        return server.Received[server.Received.Count - 1];
-    }
-
-    private void Event(params string[] words)
-    {
-        int before = log.Count;
-        server.SendEvent(words);
-        Assert.True(Stand.Wait(delegate { controller.Update(); return log.Count > before; }));
-    }
-
     [Fact]
     public void ConnectsReadsTheVariablesAndWritesTheLogs()
     {
