@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Windows;
 using System.IO;
+using System.Net;
 using System.Reflection;
 using System.Xml;
 
@@ -13,6 +14,48 @@ public sealed class SettingsBuffer
     private string body = string.Empty;
     private string footer = string.Empty;
     private string extra = string.Empty;
+
+    /// <summary>
+    /// Asks the online service for its answer; any failure leaves the buffer empty.
+    /// </summary>
+    public void CheckForUpdatesCmd(string url)
+    {
+        content = string.Empty;
+        try
+        {
+            WebRequest request = WebRequest.Create(url);
+            request.Timeout = 3000;
+            WebResponse response = request.GetResponse();
+            TextReader reader = new StreamReader(response.GetResponseStream());
+            content = reader.ReadToEnd();
+            reader.Close();
+            response.Close();
+        }
+        catch (Exception)
+        {
+            content = string.Empty;
+        }
+    }
+
+    /// <summary>
+    /// Reads the answer: the version on its first line, the service's message after it. A newer
+    /// version than the running one is told to the user.
+    /// </summary>
+    public void RetrieveSettings()
+    {
+        if (string.IsNullOrEmpty(content))
+        {
+            return;
+        }
+        string[] parts = content.Split(new char[] { '\n' }, 2);
+        header = parts[0].Trim();
+        body = parts.Length > 1 ? parts[1].Trim() : string.Empty;
+        Version latest;
+        if (Version.TryParse(header, out latest) && latest > Assembly.GetExecutingAssembly().GetName().Version)
+        {
+            MessageBox.Show("WaRCon " + header + " is available." + Environment.NewLine + body);
+        }
+    }
 }
 
 public sealed class ConfigStore
