@@ -38,6 +38,7 @@ namespace WaRCon {
             (rawLogBox.Document.Blocks.FirstBlock as Paragraph).Margin = new Thickness(0);
 
             chd.ClearEquipment();
+            if (settings.AutoConnect) chd.ToggleConnectionAsync();
         }
         
         public AppSettings Settings {
