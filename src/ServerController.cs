@@ -125,7 +125,7 @@ public sealed partial class ServerController
     {
         List<string[]> batch = new List<string[]>();
         batch.Add(new string[] { "spectatorList.clear" });
-        foreach (string name in ServerInfo.Spectators.Split(new char[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+        foreach (string name in Names(ServerInfo.Spectators))
         {
             batch.Add(new string[] { "spectatorList.add", name });
         }
@@ -144,8 +144,13 @@ public sealed partial class ServerController
 
     private void SendRaw(string words)
     {
-        string[] answer = Hub.SendCommand(words);
-        Log("[Raw] " + words + ": " + (answer == null ? "no answer" : string.Join(" ", answer)), Color.Gray);
+        SendLogged("[Raw] ", words.Split(' '), Color.Gray);
+    }
+
+    private void SendLogged(string label, string[] words, Color c)
+    {
+        string[] answer = Hub.SendAndReceive(words);
+        Log(label + string.Join(" ", words) + ": " + (answer == null ? "no answer" : string.Join(" ", answer)), c);
     }
 
     private void RunCommand(string line)
@@ -193,13 +198,20 @@ public sealed partial class ServerController
             words.Add(p == "player" ? player : p);
         if (typed.Length > rest)
             words.Add(string.Join(" ", typed, rest, typed.Length - rest));
-        string[] answer = Hub.SendAndReceive(words.ToArray());
-        Log("[Command] " + string.Join(" ", words.ToArray()) + ": " + (answer == null ? "no answer" : string.Join(" ", answer)), Color.DarkOrange);
+        SendLogged("[Command] ", words.ToArray(), Color.DarkOrange);
+    }
+
+    /// <summary>
+    /// The names of an admin or spectator list, whichever separators it has.
+    /// </summary>
+    private static string[] Names(string list)
+    {
+        return list.Split(new char[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
     }
 
     private static bool IsListed(string list, string name)
     {
-        return Array.IndexOf(list.Split(new char[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries), name) >= 0;
+        return Array.IndexOf(Names(list), name) >= 0;
     }
 
     /// <summary>
@@ -265,10 +277,8 @@ public sealed partial class ServerController
     /// </summary>
     private void ManagerHandler(int[] values, int last)
     {
-        List<string> scores = new List<string>();
-        foreach (int v in values)
-            scores.Add(v.ToString());
-        Log("[WaRCon] Round over: " + string.Join(" : ", scores.ToArray()) + " (target " + last + ")", Color.Green);
+        string[] scores = Array.ConvertAll<int, string>(values, delegate(int v) { return v.ToString(); });
+        Log("[WaRCon] Round over: " + string.Join(" : ", scores) + " (target " + last + ")", Color.Green);
     }
 
     /// <summary>

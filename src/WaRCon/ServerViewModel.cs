@@ -113,11 +113,15 @@ namespace WaRCon {
             }
 
             private void MainLog(string msg, System.Drawing.Color c) {
-                UI(delegate { view.AppendMainLog(msg + Environment.NewLine, new SolidColorBrush(Color.FromArgb(c.A, c.R, c.G, c.B))); });
+                UI(delegate { view.AppendMainLog(msg + Environment.NewLine, Brush(c)); });
             }
 
             private void RawLogLine(string msg, System.Drawing.Color c) {
-                UI(delegate { view.AppendRawLog(msg + Environment.NewLine, new SolidColorBrush(Color.FromArgb(c.A, c.R, c.G, c.B))); });
+                UI(delegate { view.AppendRawLog(msg + Environment.NewLine, Brush(c)); });
+            }
+
+            private static SolidColorBrush Brush(System.Drawing.Color c) {
+                return new SolidColorBrush(Color.FromArgb(c.A, c.R, c.G, c.B));
             }
 
             private void UI(ThreadStart work) {
