@@ -34,12 +34,13 @@ internal interface IEventRouter
 }
 
 /// <summary>
-/// Keeps the players and routes the hub's player notices: a known player's notice goes to the
-/// registered handlers, a new name is added and goes to the default handler.
+/// Keeps every player seen and routes the hub's player notices: a known player's notice goes to
+/// the registered handlers, a new name is added and goes to the default handler.
 /// </summary>
 public sealed class EventRouter
 {
     public Dictionary<string, PlayerSource> Players = new Dictionary<string, PlayerSource>();
+    private HashSet<string> present = new HashSet<string>();
     private ServerConnection.NoticeHandler handlers;
     private ServerConnection.NoticeHandler defaultHandler;
 
@@ -69,6 +70,7 @@ public sealed class EventRouter
             player = new PlayerSource();
             player.Name = name;
             Players[name] = player;
+            present.Add(name);
         }
         return player;
     }
@@ -79,8 +81,10 @@ public sealed class EventRouter
     /// </summary>
     public void Update(List<ServerConnection.ResultRow> rows)
     {
+        present.Clear();
         foreach (ServerConnection.ResultRow row in rows)
         {
+            present.Add(row.playerName);
             if (!Players.ContainsKey(row.playerName))
                 Route(row.playerName);
             PlayerSource player = FindPlayer(row.playerName);
@@ -90,6 +94,17 @@ public sealed class EventRouter
             player.Kills = row.kill;
             player.Deaths = row.death;
         }
+    }
+
+    /// <summary>
+    /// The players of the last list, and the new names that came in since.
+    /// </summary>
+    public List<PlayerSource> Present()
+    {
+        List<PlayerSource> list = new List<PlayerSource>();
+        foreach (PlayerSource player in Players.Values)
+            if (present.Contains(player.Name)) list.Add(player);
+        return list;
     }
 
     private void Route(string name)

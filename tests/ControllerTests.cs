@@ -65,6 +65,19 @@ public sealed class ControllerTests : Session
     }
 
     [Fact]
+    public void APlayerWhoLeftIsNoLongerShownButKeepsHisTarget()
+    {
+        controller.Connect();
+        controller.Update();
+        controller.Router.Players["Charlie"].TargetTeam = 2;
+        controller.Execute("!kick cha");
+        server.SendEvent(StringLookup.Get(-294992845), "Charlie");
+        Assert.True(Stand.Wait(delegate { controller.Update(); return controller.Router.Present().Count == 2; }));
+        Assert.False(controller.Router.Present().Exists(delegate(PlayerSource p) { return p.Name == "Charlie"; }));
+        Assert.Equal(2, controller.Router.Players["Charlie"].TargetTeam);
+    }
+
+    [Fact]
     public void ConsoleSaysRunsCommandsAndSendsRaw()
     {
         controller.Connect();

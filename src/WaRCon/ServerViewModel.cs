@@ -83,7 +83,7 @@ namespace WaRCon {
                         plActionQueue.Clear();
                     }
                     foreach (WaitCallback w in work) w(null);
-                    List<PlayerSource> players = new List<PlayerSource>(plConnector.Router.Players.Values);
+                    List<PlayerSource> players = plConnector.Router.Present();
                     List<ServerController.LogEntry> equipment = new List<ServerController.LogEntry>(plConnector.Clients.Values);
                     UI(delegate { ShowPlayers(players, equipment); });
                     Thread.Sleep(1000);
@@ -100,6 +100,9 @@ namespace WaRCon {
             }
 
             private void ShowPlayers(List<PlayerSource> players, List<ServerController.LogEntry> equipment) {
+                for (int i = plPlayerList.Count - 1; i >= 0; i--) {
+                    if (!players.Exists(delegate(PlayerSource p) { return p.Name == plPlayerList[i].Name; })) plPlayerList.RemoveAt(i);
+                }
                 foreach (PlayerSource p in players) {
                     PlayerEntry entry = null;
                     foreach (PlayerEntry e in plPlayerList) {
