@@ -1,6 +1,6 @@
 // Starts the game-server stand-in: GameServer.exe <state file> [port, 48888 by default].
-// Each line typed on its input is sent to the logged-in clients as an event, its words split on
-// spaces.
+// Each line typed on its input is sent to the logged-in clients as an event, its words separated
+// by ";" as in the state file.
 using System;
 using System.Threading;
 
@@ -14,7 +14,7 @@ public static class Program
         string line;
         while ((line = Console.ReadLine()) != null)
         {
-            if (line.Trim().Length > 0) server.SendEvent(line.Trim().Split(' '));
+            if (line.Trim().Length > 0) server.SendEvent(line.Trim().Split(';'));
         }
         Thread.Sleep(Timeout.Infinite);
     }
