@@ -395,7 +395,7 @@ public sealed class ServerConnection
 		}
 		IPAddress[] addresses = Dns.GetHostAddresses(address);
 		localSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-		try { localSocket.Connect(addresses[0], port); }
+		try { localSocket.Connect(addresses, port); }
 		catch(Exception) { localSocket = null; return false; }
 		idPool = 0;
 		return true;
@@ -978,7 +978,14 @@ public sealed class ServerConnection
 		byte[] tmpbuf = new byte[16];
 		// Receive header
 		SocketError sockErr;
-		int rec = localSocket.Receive(tmpbuf, 0, 12, SocketFlags.None, out sockErr);
+		int rec = 0;
+		do
+		{
+			int n = localSocket.Receive(tmpbuf, rec, 12 - rec, SocketFlags.None, out sockErr);
+			if (n <= 0) break;
+			rec += n;
+		}
+		while (rec < 12 && sockErr == SocketError.Success);
 		if (sockErr != SocketError.Success) printdlog("[WaRCon]  Packet receiving error: " + sockErr.ToString());
 		// Check
 		if (rec < 12)

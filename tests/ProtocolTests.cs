@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Xml;
 using Xunit;
 
@@ -30,6 +33,53 @@ public sealed class ProtocolTests : IDisposable
         ServerConnection.ClientException e = Assert.Throws<ServerConnection.ClientException>(() => other.Login(address, "wrong", false));
         Assert.Equal("[WaRCon] Invalid password", e.Message);
         Assert.False(other.IsConnected());
+    }
+
+    [Fact]
+    public void LoginReadsAHeaderThatArrivesInTwoParts()
+    {
+        // A relay to the stand-in that passes each piece from the server on in two parts.
+        TcpListener relay = new TcpListener(IPAddress.Loopback, 0);
+        relay.Start();
+        Thread pass = new Thread(delegate()
+        {
+            try
+            {
+                Socket down = relay.AcceptSocket();
+                down.NoDelay = true;
+                Socket up = new TcpClient("127.0.0.1", int.Parse(address.Substring(address.IndexOf(':') + 1))).Client;
+                Thread back = new Thread(delegate() { Copy(down, up, 0); });
+                back.IsBackground = true;
+                back.Start();
+                Copy(up, down, 6);
+            }
+            catch (Exception) { }
+        });
+        pass.IsBackground = true;
+        pass.Start();
+        ServerConnection split = new ServerConnection();
+        split.Login("127.0.0.1:" + ((IPEndPoint)relay.LocalEndpoint).Port, "secret", false);
+        Assert.Equal(new string[] { "OK", "32" }, split.SendCommand("vars.maxPlayers"));
+        split.Disconnect();
+        relay.Stop();
+    }
+
+    // Passes on what one socket receives; the first head bytes of each piece go a moment early.
+    private static void Copy(Socket from, Socket to, int head)
+    {
+        byte[] buf = new byte[4096];
+        int n;
+        try
+        {
+            while ((n = from.Receive(buf)) > 0)
+            {
+                int first = Math.Min(head, n);
+                to.Send(buf, 0, first, SocketFlags.None);
+                Thread.Sleep(50);
+                to.Send(buf, first, n - first, SocketFlags.None);
+            }
+        }
+        catch (Exception) { }
     }
 
     [Fact]
