@@ -79,11 +79,12 @@ public sealed class ConfigStore
 
     public static void Save()
     {
+        XmlWriter xml = null;
         try
         {
             // Attribute names written here must match the ones Load reads; renaming one on either
             // side silently drops that value on the next start.
-            XmlWriter xml = new XmlTextWriter(ConfigStore.GetBasePath() + "-options.xml", System.Text.Encoding.UTF8);
+            xml = new XmlTextWriter(ConfigStore.GetBasePath() + "-options.xml", System.Text.Encoding.UTF8);
 
             xml.WriteStartDocument();
             xml.WriteStartElement("options");
@@ -147,7 +148,8 @@ public sealed class ConfigStore
         catch (Exception)
         {
             // Any failure while writing lands here, so the options file may be left partly
-            // written.
+            // written; the file is closed so a later save can write it again.
+            if (xml != null) xml.Close();
             MessageBox.Show("Error writing " + ConfigStore.GetBasePath() + "-options.xml!");
             return;
         }

@@ -96,6 +96,7 @@ public sealed class ResourceLoader
         {
             if (arr[i].ToLower() == str)
             {
+                retstr = string.Empty;
                 return i;
             }
             else if (arr[i].ToLower().Contains(str))

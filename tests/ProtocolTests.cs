@@ -178,12 +178,14 @@ public sealed class ProtocolTests : IDisposable
         Assert.Equal(WaRCon.ServerSettings.UnlockModeEnum.common, settings.UnlockMode);
 
         settings.TeamKillKickForBan = 7;
+        settings.RoundRestartPlayerCount = 3;
         settings.RoundStartPlayerCount = 6;
-        Assert.True(settings.ApplyToServer(conn, "TeamKillKickForBan"));
-        Assert.Equal("7", server.Vars["teamKillKickForBan"]);
+        Assert.True(settings.ApplyToServer(conn, "RoundRestartPlayerCount"));
+        Assert.Equal("3", server.Vars["roundRestartPlayerCount"]);
         Assert.Equal("6", server.Vars["roundStartPlayerCount"]);
-        // Sending every setting includes the read-only ones, which the server refuses.
-        Assert.False(settings.ApplyToServer(conn, string.Empty));
+        // Sending every setting leaves out the read-only ones, which the server refuses.
+        Assert.True(settings.ApplyToServer(conn, string.Empty));
+        Assert.Equal("7", server.Vars["teamKillKickForBan"]);
 
         StringWriter text = new StringWriter();
         XmlWriter writer = XmlWriter.Create(text);

@@ -143,6 +143,9 @@ namespace WaRCon
                 ServerTabs.SelectedIndex = ServerTabs.SelectedIndex - 1;
             }
             ServerTabs.Items.Remove(tabItem);
+            // Removing a tab before the selected one moves its index without a selection event.
+            if (ServerTabs.SelectedIndex > 0)
+                ConfigStore.Settings.SelectedController = ServerTabs.SelectedIndex - 1;
         }
 
         private void copyServerMenuItem_Click(object sender, RoutedEventArgs e)

@@ -308,8 +308,8 @@ namespace WaRCon
 
         #region Methods
         /// <summary>
-        /// Sends the property whose name equals the given name, or every public property when the
-        /// name is empty. Returns true only if every flag in the batch reply is true, so an empty
+        /// Sends the property whose name equals the given name, or every public property that is not
+        /// read-only when the name is empty. Returns true only if every flag in the batch reply is true, so an empty
         /// reply also counts as success.
         /// </summary>
         public bool ApplyToServer(ServerConnection conn, string name)
@@ -318,7 +318,7 @@ namespace WaRCon
             var properties = typeof(ServerSettings).GetProperties(BindingFlags.Instance | BindingFlags.Public);
             foreach (var prop in properties)
             {
-                if (name == prop.Name || name == string.Empty)
+                if (name == prop.Name || (name == string.Empty && !Attribute.IsDefined(prop, typeof(ReadOnlyAttribute))))
                 {
                     // Builds the server variable name: strip leading underscores, lowercase the
                     // first letter, then add the "vars." prefix. For example, "_3dSpotting"
@@ -329,7 +329,7 @@ namespace WaRCon
 
                     // A compared variable name must match this mapped form exactly. The value sent
                     // alongside it is the current RoundStartPlayerCount.
-                    if (var == "vars.teamKillKickForBan") // this variable must also be set
+                    if (var == "vars.roundRestartPlayerCount") // this variable must also be set
                         varValues.Add(new string[] { "vars.roundStartPlayerCount", RoundStartPlayerCount.ToString() });
                 }
             }
