@@ -516,7 +516,7 @@ public sealed class ServerConnection
             return chatsuccess;
         }
 	}
-	public bool SendKeyValue(string message, string teamid)
+	public bool SendTeamMessage(string message, string teamid)
 	{
 		if (message == string.Empty) return false;
 		int msgcount = 120;
@@ -589,16 +589,16 @@ public sealed class ServerConnection
 		uint id = sendNoWait(new string[] { StringLookup.Get(-294988912), mode.ToString() });
 		return this.receiveBool(id);
 	}
-	public FileEntry[] GetItems()
+	public FileEntry[] GetMapList()
 	{
 		if (!this.IsConnected()) return null;
 		uint id = sendNoWait(new string[] { "mapList.list" });
 		Packet r = receive(id);
 		if (r != null && r.ok())
-			return ParseItems(r.words);
+			return ParseMapList(r.words);
         else return null;
     }
-    public KeyValuePair<int, int> GetPosition()
+    public KeyValuePair<int, int> GetMaxPlayers()
     {
         int currentLimit = -1;
         int maxLimit = -1;
@@ -614,10 +614,10 @@ public sealed class ServerConnection
         }
         return new KeyValuePair<int,int>(currentLimit,maxLimit);
     }
-    public bool SetOptions(string MapName, int Mode, int Rounds, bool isgamemode)
+    public bool MovePlayer(string name, int teamId, int squadId, bool forceKill)
     {
         if (!this.IsConnected()) return false;
-        uint id = sendNoWait(new string[] { "admin.movePlayer", MapName, Mode.ToString(), Rounds.ToString(), isgamemode.ToString().ToLower() });
+        uint id = sendNoWait(new string[] { "admin.movePlayer", name, teamId.ToString(), squadId.ToString(), forceKill.ToString().ToLower() });
         return this.receiveBool(id);
     }
 
@@ -709,7 +709,7 @@ public sealed class ServerConnection
         return r;
     }
 
-	public FileEntry[] ParseItems(string[] words)
+	public FileEntry[] ParseMapList(string[] words)
 	{
 		FileEntry[] md = new FileEntry[int.Parse(words[1])];
 		int seps = int.Parse(words[2]);
@@ -718,7 +718,7 @@ public sealed class ServerConnection
 			md[i] = new FileEntry();
 			md[i].MapName = words[i * seps + 3];
 			md[i].GameMode = words[i * seps + 4];
-			md[i].Index = int.Parse(words[i * seps + 5]);
+			md[i].Rounds = int.Parse(words[i * seps + 5]);
 		}
 		return md;
 	}
@@ -1156,7 +1156,7 @@ public sealed class ServerConnection
 	{
 		public string MapName;
         public string GameMode;
-        public int Index;
+        public int Rounds;
 	}
 
 	public sealed class ClientException : Exception

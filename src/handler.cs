@@ -141,7 +141,7 @@ internal sealed partial class TimedRoundMode : TrackerBase
             // cause no server command.
             if (player.Team != player.TargetTeam || player.Squad != player.TargetSquad)
             {
-                eventHub.SetOptions(player.Name, player.TargetTeam, player.TargetSquad, true);
+                eventHub.MovePlayer(player.Name, player.TargetTeam, player.TargetSquad, true);
             }
         }
     }

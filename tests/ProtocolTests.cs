@@ -125,20 +125,20 @@ public sealed class ProtocolTests : IDisposable
         Assert.Equal(2, rows[1].teamID);
         Assert.Equal(3, rows[1].death);
 
-        ServerConnection.FileEntry[] maps = conn.GetItems();
+        ServerConnection.FileEntry[] maps = conn.GetMapList();
         Assert.Equal(2, maps.Length);
         Assert.Equal("MP_Siege", maps[1].MapName);
         Assert.Equal("RushLarge0", maps[1].GameMode);
-        Assert.Equal(1, maps[1].Index);
+        Assert.Equal(1, maps[1].Rounds);
     }
 
     [Fact]
     public void MovesAPlayer()
     {
-        Assert.True(conn.SetOptions("Bravo", 1, 2, true));
+        Assert.True(conn.MovePlayer("Bravo", 1, 2, true));
         Assert.Equal(new string[] { "admin.movePlayer", "Bravo", "1", "2", "true" }, server.Received[server.Received.Count - 1]);
         Assert.Equal("1", server.Players[1][2]);
-        Assert.False(conn.SetOptions("Nobody", 1, 2, true));
+        Assert.False(conn.MovePlayer("Nobody", 1, 2, true));
     }
 
     [Fact]
