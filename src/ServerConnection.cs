@@ -923,20 +923,19 @@ public sealed class ServerConnection
 	}
 	private uint unpackInt(MemoryStream ms)
 	{
-		uint r = (uint)(ms.ReadByte() + ( ms.ReadByte() << 8 ) + ( ms.ReadByte() << 16 ) + ( ms.ReadByte() << 24 ));
-		return r;
+		return (uint)(ms.ReadByte() + ( ms.ReadByte() << 8 ) + ( ms.ReadByte() << 16 ) + ( ms.ReadByte() << 24 ));
 	}
 	private uint sendNoWait(string[] words)
 	{
-		return sendReqIdst( (idPool++) | 0x80000000, words);
+		return sendPacket( (idPool++) | 0x80000000, words);
 	}
-	private uint sendRespIdst(uint id, string[] words)
+	private uint sendResponse(uint id, string[] words)
 	{
 		id &= 0x7FFFFFFF;
 		id |= 0x40000000;
-		return sendReqIdst(id, words);
+		return sendPacket(id, words);
 	}
-	private uint sendReqIdst(uint id, string[] words)
+	private uint sendPacket(uint id, string[] words)
 	{
 		if (!this.IsConnected()) return 0;
 		lock (sendLock)
@@ -1064,7 +1063,7 @@ public sealed class ServerConnection
 			{
                 lock (events_recvd) events_recvd.Add(w);
                 // ACK to receipt
-                sendRespIdst(w.id, new string[] { "OK" });
+                sendResponse(w.id, new string[] { "OK" });
             }
 		}
 		lock (sendLock)
