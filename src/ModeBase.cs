@@ -13,9 +13,9 @@ internal partial class ModeBase
         if (useTickets && serverInfo.ForcedTickets > 0)
         {
             ServerConnection.ServerInfo info = eventHub.ReadServerInfo();
-            if (info.mapRotation != null && info.mapRotation.Length > 0 && info.mapRotation[0] > 0)
+            if (info.teamScores != null && info.teamScores.Length > 0 && info.teamScores[0] > 0)
             {
-                ratio = (double)serverInfo.ForcedTickets / info.mapRotation[0];
+                ratio = (double)serverInfo.ForcedTickets / info.teamScores[0];
                 settings.GameModeCounter = (int)Math.Round(settings.GameModeCounter * ratio);
                 Relay("Ticket ratio set to " + settings.GameModeCounter + "%", Color.Blue);
             }

@@ -739,11 +739,11 @@ public sealed class ServerConnection
 				s.currentRound = words[i++];
 				s.roundsPlayed = int.Parse(words[i++]);
 				s.TotalRounds = int.Parse(words[i++]);
-				int mapCount = int.Parse(words[i++]);
-				s.mapRotation = new int[mapCount];
-				for (int j = 0 ; j < mapCount ; j++)
+				int scoreCount = int.Parse(words[i++]);
+				s.teamScores = new int[scoreCount];
+				for (int j = 0 ; j < scoreCount ; j++)
 				{
-					s.mapRotation[j] = (int)float.Parse(words[i++],CultureInfo.InvariantCulture.NumberFormat);
+					s.teamScores[j] = (int)float.Parse(words[i++],CultureInfo.InvariantCulture.NumberFormat);
 				}
 				s.currentMapRounds = int.Parse(words[i++]);
                 s.currentMap = words[i++];
@@ -1120,7 +1120,7 @@ public sealed class ServerConnection
         public string currentRound;
         public int roundsPlayed;
         public int TotalRounds;
-        public int[] mapRotation;
+        public int[] teamScores;
         public int currentMapRounds;
         public string currentMap;
         public bool ranked;
@@ -1143,9 +1143,9 @@ public sealed class ServerConnection
             string output = this.serverName + StringLookup.Get(-294991121) +
                 currentPlayers + StringLookup.Get(-294987623) + maxPlayers + StringLookup.Get(-294991121) +
                 currentRound + ";" + gameMode + ";" + roundsPlayed + StringLookup.Get(-294987623) + TotalRounds;
-            if (this.mapRotation != null && this.mapRotation.Length > 1)
+            if (this.teamScores != null && this.teamScores.Length > 1)
             {
-                output += ";" + this.mapRotation[0] + ":" + this.mapRotation[1];
+                output += ";" + this.teamScores[0] + ":" + this.teamScores[1];
             }
             return output;
         }

@@ -219,11 +219,11 @@ internal sealed class RoundLimitMode : ModeBase
         {
             ServerConnection.ServerInfo info = eventHub.ReadServerInfo();
             // An empty score array, as before the server reports teams, is skipped.
-            if (info.mapRotation.Length > 0)
+            if (info.teamScores.Length > 0)
             {
                 // A rise of more than 4 points over the last reading counts as a new round;
                 // smaller changes are ordinary scoring.
-                if (info.mapRotation[0] > lastScore + 4)
+                if (info.teamScores[0] > lastScore + 4)
                 {
                     roundNumber++;
                     eventHub.SendMessage(StringLookup.Get(-294990508) + roundNumber);
@@ -232,7 +232,7 @@ internal sealed class RoundLimitMode : ModeBase
 
                 // Stored on every reading, so a falling score lowers the baseline for the next
                 // check.
-                lastScore = info.mapRotation[0];
+                lastScore = info.teamScores[0];
             }
         }
     }

@@ -115,7 +115,7 @@ public sealed class ProtocolTests : IDisposable
         Assert.Equal("Stand-in server", info.serverName);
         Assert.Equal(3, info.currentPlayers);
         Assert.Equal(32, info.maxPlayers);
-        Assert.Equal(new int[] { 300, 300 }, info.mapRotation);
+        Assert.Equal(new int[] { 300, 300 }, info.teamScores);
         Assert.Equal("none", info.owner_id);
 
         List<ServerConnection.ResultRow> rows = conn.GetRecords();
