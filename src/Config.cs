@@ -91,8 +91,8 @@ public sealed partial class ServerController
     {
         // The handlers are attached to the hub before it is registered with the router.
         Hub.SubscribeChannelMessage(new ServerConnection.ChannelHandler(ManagerHandler));
-        Hub.SubscribeProfileUpdated(new ServerConnection.ProfileHandler(ManagerHandler));
-        Hub.SubscribePositionChanged(new ServerConnection.PositionHandler(ManagerHandler));
+        Hub.SubscribePlayerKilled(new ServerConnection.ProfileHandler(ManagerHandler));
+        Hub.SubscribeLevelLoaded(new ServerConnection.PositionHandler(ManagerHandler));
         Hub.SubscribeRowReceived(new ServerConnection.RowHandler(ManagerHandler));
         Hub.SubscribeNoticeReceived(new ServerConnection.NoticeHandler(KillHandler));
         Hub.SubscribeValuesReceived(new ServerConnection.ValuesHandler(ManagerHandler));

@@ -10,14 +10,14 @@ using System.IO;
 
 public sealed class ServerConnection
 {
-	private ProfileHandler profileUpdated;
+	private ProfileHandler playerKilled;
 	private DataHandler dataReceived;
 	private NoticeHandler noticeReceived;
 	private RowHandler rowReceived;
 	private ScoreHandler scoreChanged;
 	private ScoreHandler rankChanged;
 	private ChannelHandler channelMessage;
-	private PositionHandler positionChanged;
+	private PositionHandler levelLoaded;
 	private NameHandler nameReceived;
 	private CountHandler countChanged;
 	private CodeHandler codeReceived;
@@ -41,27 +41,27 @@ public sealed class ServerConnection
 	{
 	}
 
-	public void SubscribeProfileUpdated(ProfileHandler handler)
+	public void SubscribePlayerKilled(ProfileHandler handler)
 	{
-		ProfileHandler current = this.profileUpdated;
+		ProfileHandler current = this.playerKilled;
 		ProfileHandler expected;
 		do
 		{
 			expected = current;
 			ProfileHandler updated = (ProfileHandler)Delegate.Combine(expected, handler);
-			current = Interlocked.CompareExchange<ProfileHandler>(ref this.profileUpdated, updated, expected);
+			current = Interlocked.CompareExchange<ProfileHandler>(ref this.playerKilled, updated, expected);
 		}
 		while ((object)current != (object)expected);
 	}
-	public void UnsubscribeProfileUpdated(ProfileHandler handler)
+	public void UnsubscribePlayerKilled(ProfileHandler handler)
 	{
-		ProfileHandler current = this.profileUpdated;
+		ProfileHandler current = this.playerKilled;
 		ProfileHandler expected;
 		do
 		{
 			expected = current;
 			ProfileHandler updated = (ProfileHandler)Delegate.Remove(expected, handler);
-			current = Interlocked.CompareExchange<ProfileHandler>(ref this.profileUpdated, updated, expected);
+			current = Interlocked.CompareExchange<ProfileHandler>(ref this.playerKilled, updated, expected);
 		}
 		while ((object)current != (object)expected);
 	}
@@ -209,27 +209,27 @@ public sealed class ServerConnection
 		}
 		while ((object)current != (object)expected);
 	}
-	public void SubscribePositionChanged(PositionHandler handler)
+	public void SubscribeLevelLoaded(PositionHandler handler)
 	{
-		PositionHandler current = this.positionChanged;
+		PositionHandler current = this.levelLoaded;
 		PositionHandler expected;
 		do
 		{
 			expected = current;
 			PositionHandler updated = (PositionHandler)Delegate.Combine(expected, handler);
-			current = Interlocked.CompareExchange<PositionHandler>(ref this.positionChanged, updated, expected);
+			current = Interlocked.CompareExchange<PositionHandler>(ref this.levelLoaded, updated, expected);
 		}
 		while ((object)current != (object)expected);
 	}
-	public void UnsubscribePositionChanged(PositionHandler handler)
+	public void UnsubscribeLevelLoaded(PositionHandler handler)
 	{
-		PositionHandler current = this.positionChanged;
+		PositionHandler current = this.levelLoaded;
 		PositionHandler expected;
 		do
 		{
 			expected = current;
 			PositionHandler updated = (PositionHandler)Delegate.Remove(expected, handler);
-			current = Interlocked.CompareExchange<PositionHandler>(ref this.positionChanged, updated, expected);
+			current = Interlocked.CompareExchange<PositionHandler>(ref this.levelLoaded, updated, expected);
 		}
 		while ((object)current != (object)expected);
 	}
@@ -816,7 +816,7 @@ public sealed class ServerConnection
 				}
 				else if (name == StringLookup.Get(-294992786))
 				{
-					if (profileUpdated != null) profileUpdated(r.words[1], r.words[2], r.words[3], bool.Parse(r.words[4]));
+					if (playerKilled != null) playerKilled(r.words[1], r.words[2], r.words[3], bool.Parse(r.words[4]));
 				}
 				else if (name == StringLookup.Get(-294992510))
 				{
@@ -836,7 +836,7 @@ public sealed class ServerConnection
 				}
 				else if (name == StringLookup.Get(-294992410))
 				{
-					if (positionChanged != null) positionChanged(r.words[1], r.words[2], int.Parse(r.words[3]), int.Parse(r.words[4]));
+					if (levelLoaded != null) levelLoaded(r.words[1], r.words[2], int.Parse(r.words[3]), int.Parse(r.words[4]));
 				}
 				else if (name == StringLookup.Get(-294992611))
 				{

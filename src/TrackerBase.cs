@@ -41,7 +41,7 @@ internal abstract partial class TrackerBase
     {
         active = false;
         eventHub.UnsubscribeChannelMessage(new ServerConnection.ChannelHandler(Relay));
-        eventHub.UnsubscribePositionChanged(new ServerConnection.PositionHandler(Relay));
+        eventHub.UnsubscribeLevelLoaded(new ServerConnection.PositionHandler(Relay));
         eventHub.UnsubscribeCodeReceived(new ServerConnection.CodeHandler(Relay));
         eventHub.UnsubscribeListReceived(new ServerConnection.ListHandler(Relay));
         eventHub.UnsubscribeValuesReceived(new ServerConnection.ValuesHandler(Relay));

@@ -61,7 +61,7 @@ internal abstract partial class TrackerBase : IEventRouter
         buffer = ConfigStore.Storage;
         // Every mode relays the same hub events; subclasses add their own handlers on top.
         eventHub.SubscribeChannelMessage(new ServerConnection.ChannelHandler(Relay));
-        eventHub.SubscribePositionChanged(new ServerConnection.PositionHandler(Relay));
+        eventHub.SubscribeLevelLoaded(new ServerConnection.PositionHandler(Relay));
         eventHub.SubscribeCodeReceived(new ServerConnection.CodeHandler(Relay));
         eventHub.SubscribeListReceived(new ServerConnection.ListHandler(Relay));
         eventHub.SubscribeValuesReceived(new ServerConnection.ValuesHandler(Relay));
