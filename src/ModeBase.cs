@@ -43,7 +43,7 @@ internal partial class ModeBase
         }
     }
 
-    protected override void OnPlayerKilled(int team, int[] teamScores, string name)
+    protected override void OnRoundOver(int team, int[] teamScores, string name)
     {
         string[] scores = Array.ConvertAll<int, string>(teamScores, delegate(int s) { return s.ToString(); });
         Announce("Team " + team + " wins " + string.Join(" : ", scores) + ", best player " + name);

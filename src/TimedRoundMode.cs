@@ -2,7 +2,7 @@ using System.Drawing;
 
 internal sealed partial class TimedRoundMode
 {
-    protected override void OnPlayerKilled(int team, int[] teamScores, string name)
+    protected override void OnRoundOver(int team, int[] teamScores, string name)
     {
         Relay("Round over: team " + team + " won, best player " + name, Color.Red);
     }

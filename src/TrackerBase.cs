@@ -128,6 +128,6 @@ internal abstract partial class TrackerBase
         winningTeam = -1;
         rows = null;
         scores = null;
-        OnPlayerKilled(team, teamScores, best);
+        OnRoundOver(team, teamScores, best);
     }
 }

@@ -38,7 +38,7 @@ internal abstract partial class TrackerBase : IEventRouter
     protected abstract void OnTimer(double seconds);
     protected abstract void OnSecondTick(double seconds);
     protected abstract void OnLongTick(double seconds);
-    protected abstract void OnPlayerKilled(int team, int[] teamScores, string name);
+    protected abstract void OnRoundOver(int team, int[] teamScores, string name);
     protected abstract void OnMessage(string message);
 
     protected DateTime startTime = DateTime.Now;
@@ -237,7 +237,7 @@ internal sealed class RoundLimitMode : ModeBase
         }
     }
 
-    protected override void OnPlayerKilled(int team, int[] teamScores, string name)
+    protected override void OnRoundOver(int team, int[] teamScores, string name)
     {
         Relay(StringLookup.Get(-294990475), Color.Red);
         // Team 1 and any other team get different messages; only the other branch names the next
