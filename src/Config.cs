@@ -152,13 +152,13 @@ public sealed partial class ServerController
     {
         private string name;
         private string weapon;
-        private int current;
+        private int kills;
 
         public LogEntry(string n, string w)
             {
                 SetName(n);
-                SetValue(w);
-                SetValue(0);
+                SetWeapon(w);
+                SetKills(0);
             }
     }
 }

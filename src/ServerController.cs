@@ -246,8 +246,8 @@ public sealed partial class ServerController
             entry = new LogEntry(killer, weapon);
             Clients[killer] = entry;
         }
-        entry.SetValue(weapon);
-        entry.SetValue(entry.Kills + 1);
+        entry.SetWeapon(weapon);
+        entry.SetKills(entry.Kills + 1);
     }
 
     /// <summary>
@@ -376,7 +376,7 @@ public sealed partial class ServerController
 
         public int Kills
         {
-            get { return current; }
+            get { return kills; }
         }
 
         public void SetName(string n)
@@ -384,14 +384,14 @@ public sealed partial class ServerController
             name = n;
         }
 
-        public void SetValue(string w)
+        public void SetWeapon(string w)
         {
             weapon = w;
         }
 
-        public void SetValue(int v)
+        public void SetKills(int v)
         {
-            current = v;
+            kills = v;
         }
     }
 }
