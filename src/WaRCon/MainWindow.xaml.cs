@@ -137,7 +137,7 @@ namespace WaRCon
             MenuItem menuItemSender = sender as MenuItem;
             TabItem tabItem = (TabItem)menuItemSender.Tag;
             ConfigStore.Servers.Remove(((ServerControl)tabItem.Content).Settings);
-            ((ServerControl)tabItem.Content).ReloadPlayers();
+            ((ServerControl)tabItem.Content).SaveServerSettings();
             if (ServerTabs.SelectedItem == tabItem)
             {
                 ServerTabs.SelectedIndex = ServerTabs.SelectedIndex - 1;
@@ -168,7 +168,7 @@ namespace WaRCon
                 ServerControl serverControl = tabItem.Content as ServerControl;
                 if (serverControl != null)
                 {
-                    serverControl.ReloadPlayers();
+                    serverControl.SaveServerSettings();
                 }
             }
         }

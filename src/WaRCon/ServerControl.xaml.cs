@@ -12,7 +12,7 @@ namespace WaRCon {
         /// View model shared with the XAML bindings; it also holds a back reference to this control
         /// and to the hosting tab.
         /// </summary>
-        private readonly ServerViewModel chd;
+        private readonly ServerViewModel viewModel;
 
         private int mainLogLineCount;
         private int rawLogLineCount;
@@ -22,10 +22,10 @@ namespace WaRCon {
         /// bindings in the markup resolve against it from the start.
         /// </summary>
         public ServerControl(TabItem tabItem, AppSettings settings) {
-            chd = new ServerViewModel(settings);
-            this.DataContext = chd;
-            chd.serverTab = tabItem;
-            chd.view = this;
+            viewModel = new ServerViewModel(settings);
+            this.DataContext = viewModel;
+            viewModel.serverTab = tabItem;
+            viewModel.view = this;
 
             this.InitializeComponent();
 
@@ -37,12 +37,12 @@ namespace WaRCon {
             (mainLogBox.Document.Blocks.FirstBlock as Paragraph).Margin = new Thickness(0);
             (rawLogBox.Document.Blocks.FirstBlock as Paragraph).Margin = new Thickness(0);
 
-            chd.ClearEquipment();
-            if (settings.AutoConnect) chd.ToggleConnectionAsync();
+            viewModel.ClearEquipment();
+            if (settings.AutoConnect) viewModel.ToggleConnectionAsync();
         }
         
         public AppSettings Settings {
-            get { return chd.Settings; }
+            get { return viewModel.Settings; }
         }
         
         #region ------ event handlers ------
@@ -56,11 +56,11 @@ namespace WaRCon {
         }
         
         private void ConnectButton_Click(object sender, RoutedEventArgs e) {
-            chd.ToggleConnectionAsync();
+            viewModel.ToggleConnectionAsync();
         }
         
         private void DisconnectButton_Click(object sender, RoutedEventArgs e) {
-            chd.CancelConnection();
+            viewModel.CancelConnection();
         }
         
         private void HelpButton_Click(object sender, RoutedEventArgs e) {
@@ -75,13 +75,13 @@ namespace WaRCon {
             if (e.Key == Key.Return) {
                 // The target is the text of the selected combo item; a null SelectedItem would
                 // throw here.
-                chd.Execute(commandTextBox.Text, (targetComboBox.SelectedItem as ComboBoxItem).Content as string);
+                viewModel.Execute(commandTextBox.Text, (targetComboBox.SelectedItem as ComboBoxItem).Content as string);
                 commandTextBox.Text = string.Empty;
             }
         }
         
-        public void ReloadPlayers() {
-            chd.SaveServerSettings();
+        public void SaveServerSettings() {
+            viewModel.SaveServerSettings();
         }
         
         public void AppendMainLog(string entry, SolidColorBrush color) {
@@ -114,7 +114,7 @@ namespace WaRCon {
 
             // With no selected player the click does nothing.
             if (pi != null)
-                chd.ExecuteContext(pi, mode);
+                viewModel.ExecuteContext(pi, mode);
         }
         
         #endregion
