@@ -31,7 +31,7 @@ namespace WaRCon {
 
             // The advanced grid edits the nested ServerSettings object while the settings grid
             // edits the whole AppSettings instance.
-            playerSettingsGrid.SelectedObject = settings.ServerSettings;
+            advancedSettingsGrid.SelectedObject = settings.ServerSettings;
             serverSettingsGrid.SelectedObject = settings;
 
             (mainLogBox.Document.Blocks.FirstBlock as Paragraph).Margin = new Thickness(0);
