@@ -51,9 +51,9 @@ namespace WaRCon
             this.Icon = bi;
 
             int savedServerIndex = ConfigStore.Settings.SelectedController + 1;
-            foreach (var pair in ConfigStore.Servers)
+            foreach (var server in ConfigStore.Servers)
             {
-                CreateNewServerTab(pair);
+                CreateNewServerTab(server);
             }
 
             ServerTabs.SelectedIndex = savedServerIndex;
@@ -90,9 +90,8 @@ namespace WaRCon
 
         private void CreateNewServerTab(AppSettings newServerSettings)
         {
-            TabItem tabItem = new TabItem();
-            tabItem.Header = newServerSettings.Name;
-            var newServer = tabItem;
+            TabItem newServer = new TabItem();
+            newServer.Header = newServerSettings.Name;
             newServer.Content = new ServerControl(newServer, newServerSettings);
             newServer.ContextMenu = new ContextMenu();
             MenuItem newServerMenuItem = new MenuItem();
