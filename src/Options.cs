@@ -326,31 +326,29 @@ public sealed class ConfigStore
                     ai.ServerSettings.Load(xSettings);
                 }
 
-                ProgramSettings ws = Settings;
-
                 if (xWarCon.Attributes["writelog"] != null)
                 {
-                    ws.WriteLog = Boolean.Parse(xWarCon.Attributes["writelog"].Value);
+                    Settings.WriteLog = Boolean.Parse(xWarCon.Attributes["writelog"].Value);
                 }
 
                 if (xWarCon.Attributes["writerawlog"] != null)
                 {
-                    ws.WriteRawLog = Boolean.Parse(xWarCon.Attributes["writerawlog"].Value);
+                    Settings.WriteRawLog = Boolean.Parse(xWarCon.Attributes["writerawlog"].Value);
                 }
 
                 if (xWarCon.Attributes["onlineserviceurl"] != null)
                 {
-                    ws.OnlineServiceURL = xWarCon.Attributes["onlineserviceurl"].Value;
+                    Settings.OnlineServiceURL = xWarCon.Attributes["onlineserviceurl"].Value;
                 }
 
                 if (xWarCon.Attributes["autorefresh"] != null)
                 {
-                    ws.AutoRefresh = Int32.Parse(xWarCon.Attributes["autorefresh"].Value);
+                    Settings.AutoRefresh = Int32.Parse(xWarCon.Attributes["autorefresh"].Value);
                 }
 
                 if (xWarCon.Attributes["connectionpriority"] != null)
                 {
-                    ws.ConnectionPriority = Int32.Parse(xWarCon.Attributes["connectionpriority"].Value);
+                    Settings.ConnectionPriority = Int32.Parse(xWarCon.Attributes["connectionpriority"].Value);
                 }
 
                 // The first layout never reads selectedcontroller, trackgolive or autosavetime, so
@@ -449,46 +447,45 @@ public sealed class ConfigStore
             // If warcon is missing this throws, and the catch below ends the load with true;
             // connections parsed up to then stay in Servers.
             XmlNode xOptions = xDoc.SelectSingleNode("/options/warcon");
-            ProgramSettings ps = Settings;
 
             if (xOptions.Attributes["selectedcontroller"] != null)
             {
-                ps.SelectedController = Int32.Parse(xOptions.Attributes["selectedcontroller"].Value);
+                Settings.SelectedController = Int32.Parse(xOptions.Attributes["selectedcontroller"].Value);
             }
 
             if (xOptions.Attributes["writelog"] != null)
             {
-                ps.WriteLog = Boolean.Parse(xOptions.Attributes["writelog"].Value);
+                Settings.WriteLog = Boolean.Parse(xOptions.Attributes["writelog"].Value);
             }
 
             if (xOptions.Attributes["writerawlog"] != null)
             {
-                ps.WriteRawLog = Boolean.Parse(xOptions.Attributes["writerawlog"].Value);
+                Settings.WriteRawLog = Boolean.Parse(xOptions.Attributes["writerawlog"].Value);
             }
 
             if (xOptions.Attributes["onlineserviceurl"] != null)
             {
-                ps.OnlineServiceURL = xOptions.Attributes["onlineserviceurl"].Value;
+                Settings.OnlineServiceURL = xOptions.Attributes["onlineserviceurl"].Value;
             }
 
             if (xOptions.Attributes["autorefresh"] != null)
             {
-                ps.AutoRefresh = Int32.Parse(xOptions.Attributes["autorefresh"].Value);
+                Settings.AutoRefresh = Int32.Parse(xOptions.Attributes["autorefresh"].Value);
             }
 
             if (xOptions.Attributes["connectionpriority"] != null)
             {
-                ps.ConnectionPriority = Int32.Parse(xOptions.Attributes["connectionpriority"].Value);
+                Settings.ConnectionPriority = Int32.Parse(xOptions.Attributes["connectionpriority"].Value);
             }
 
             if (xOptions.Attributes["trackgolive"] != null)
             {
-                ps.TrackGoLive = Boolean.Parse(xOptions.Attributes["trackgolive"].Value);
+                Settings.TrackGoLive = Boolean.Parse(xOptions.Attributes["trackgolive"].Value);
             }
 
             if (xOptions.Attributes["autosavetime"] != null)
             {
-                ps.AutoSaveTime = Int32.Parse(xOptions.Attributes["autosavetime"].Value);
+                Settings.AutoSaveTime = Int32.Parse(xOptions.Attributes["autosavetime"].Value);
 
             }
         }
