@@ -7,8 +7,7 @@ public sealed class ResourceLoader
 {
     public static Stream OpenResource(string filename)
     {
-        Assembly asm = Assembly.GetExecutingAssembly();
-        return asm.GetManifestResourceStream(filename);
+        return Assembly.GetExecutingAssembly().GetManifestResourceStream(filename);
 
     }
 
@@ -17,9 +16,9 @@ public sealed class ResourceLoader
     /// and LF, and fields are split on ';' or ','. Empty fields are removed, so "a;;b" gives two
     /// columns, not three, and later columns shift left.
     /// </summary>
-    public static string[][] ReadCsv(string fileData)
+    public static string[][] ReadCsv(string resourceName)
     {
-        Stream stream = OpenResource(fileData);
+        Stream stream = OpenResource(resourceName);
         TextReader tr = new StreamReader(stream);
         string basicText = tr.ReadToEnd();
         tr.Close();
